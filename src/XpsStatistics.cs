@@ -462,8 +462,8 @@ namespace XpsPerformance
 
         /// <summary>
         /// Produces a rooted part path. A leading "/" is kept as is. Otherwise the path is joined
-        /// to the parent's folder as returned by Utility.Up. A leading "../" costs one more Up, and
-        /// Substring(2) keeps its "/" so the join still has a separator.
+        /// to the parent's folder as returned by Utility.Up. A leading "../" costs one more Up and
+        /// is dropped whole, so the join adds the one separator.
         /// </summary>
         string ResolvePath(string s, Uri parent)
         {
@@ -478,7 +478,7 @@ namespace XpsPerformance
                 if (s.StartsWith("../"))
                 {
                     result = Utility.Up(result);
-                    s = s.Substring(2);
+                    s = s.Substring(3);
                 }
                 // An empty base leaves s alone. The check below then roots it.
                 if (result.Length > 0)
