@@ -16,6 +16,7 @@ namespace XpsPerformance
     public class XpsStatisticsTests : IDisposable
     {
         const string Xps = "http://schemas.microsoft.com/xps/2005/06";
+        const string FontFile = "/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf";
         const string FontGuid = "0B5E5E43-1C2D-4E5F-8A9B-0C1D2E3F4A5B";
         readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         readonly string _cwd = Environment.CurrentDirectory;
@@ -98,7 +99,7 @@ namespace XpsPerformance
 
                 // The XPS font obfuscation: the first 32 bytes XORed with the GUID's bytes, in the
                 // order of its hex digits, taken from the last one back.
-                byte[] font = File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf");
+                byte[] font = File.ReadAllBytes(FontFile);
                 string hex = FontGuid.Replace("-", "");
                 for (int i = 0; i < 32; i++)
                 {
@@ -200,7 +201,7 @@ namespace XpsPerformance
 
             Assert.Contains("DejaVu Sans Mono Book written to " + _dir, console);
             byte[] font = File.ReadAllBytes(Assert.Single(Directory.GetFiles(_dir, "*.ttf")));
-            Assert.Equal(File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf"), font);
+            Assert.Equal(File.ReadAllBytes(FontFile), font);
         }
 
         [Fact]
