@@ -140,9 +140,9 @@ class CZipInfo {
                     ulong count = buffer.read16(offset + 10);
                     ulong size = buffer.read32(offset + 12);
                     long start = buffer.read32(offset + 16);
-                    // All-ones fields mean the real values are in the Zip64 record, whose locator
+                    // An all-ones field means the real values are in the Zip64 record, whose locator
                     // sits 20 bytes before this record.
-                    if (count == 0xFFFF && size == 0xFFFFFFFF && start == 0xFFFFFFFF) {
+                    if (count == 0xFFFF || size == 0xFFFFFFFF || start == 0xFFFFFFFF) {
                         offset -= 20;
                         e = buffer.read32(offset);
                         if (e == 117853008) {

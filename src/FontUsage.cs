@@ -106,6 +106,7 @@ class FontUsage {
                     }
                 }
 
+                stream.Close();
                 _writer.EndRow();
             }
         }

@@ -94,7 +94,7 @@ class Reporter {
                _writer.Write("<th>{0}</th>", column);
             }
         }
-        _writer.WriteLine("<tr>");
+        _writer.WriteLine("</tr>");
     }
 
     public void EndTable() {
@@ -508,6 +508,7 @@ class ImageUsage {
                     hex += no;
                 }
                 _writer.AddData(hex + " [" + minAlpha + " .. " + maxAlpha + "]");
+                stream.Close();
                 _writer.EndRow();
             }
         }

@@ -189,7 +189,7 @@ namespace XpsPerformance
             _writer.BeginTable("FixedPages / Remote Resource Dictionary", Headers.Length, "PageTable");
             // The spans <11> and <10> must equal the number of element and attribute buckets
             // defined in DumpFixedPage.
-            _writer.TableHeader(new string[] {"", "", "", "", "<11>Elements", "<10>Attributes (bytes)" });
+            _writer.TableHeader(new string[] {"", "", "", "", "", "", "<11>Elements", "<10>Attributes (bytes)" });
             _writer.TableHeader(Headers);
 
             _writer.SetXmlAttributes(new string[] {
@@ -228,6 +228,7 @@ namespace XpsPerformance
                         }
                         reader.Read();
                     }
+                    reader.Close();
                 }
                 else if (Keyword == "resourcedictionary+xml")
                 {
@@ -379,7 +380,9 @@ namespace XpsPerformance
 
                 // The uncompressed size comes from the part stream. Only the compressed size and
                 // piece count come from the ZIP index.
-                long uncompressedSize = part.GetStream().Length;
+                Stream partStream = part.GetStream();
+                long uncompressedSize = partStream.Length;
+                partStream.Close();
                 
                 partInfo.count++;
                 partInfo.uncompressedSize += uncompressedSize;
@@ -440,7 +443,9 @@ namespace XpsPerformance
 
             foreach (PackagePart part in parts)
             {
-                long uncompressedSize = part.GetStream().Length;
+                Stream partStream = part.GetStream();
+                long uncompressedSize = partStream.Length;
+                partStream.Close();
                 CRawStreamInfo csi = _zipInfo.Query(part.Uri.ToString());
                 if (csi != null)
                 {
@@ -517,58 +522,70 @@ namespace XpsPerformance
             
             System.IO.FileStream stream = System.IO.File.Open(
                 filename, FileMode.Open, FileAccess.Read, FileShare.Read );
+            try
+            {
 
                 
-            // Parse ZIP structure and collection stream info.
-            _zipInfo.ParseZipPackage( stream );
-            // ParseZipPackage leaves the position wherever it stopped. Package.Open needs the
-            // stream back at the start.
-            stream.Seek( 0, SeekOrigin.Begin );
+                // Parse ZIP structure and collection stream info.
+                _zipInfo.ParseZipPackage( stream );
+                // ParseZipPackage leaves the position wherever it stopped. Package.Open needs the
+                // stream back at the start.
+                stream.Seek( 0, SeekOrigin.Begin );
             
-            Console.WriteLine("File size {0} bytes", stream.Length);
+                Console.WriteLine("File size {0} bytes", stream.Length);
 
-            _package = Package.Open(stream);
+                _package = Package.Open(stream);
 
-            // Only the last extension is dropped. The report is written next to the input,
-            // replacing the extension with .xml or .html.
-            int ext = filename.LastIndexOf('.');
-            if (ext >= 0)
-            {
-                filename = filename.Substring(0, ext);
-            }
-            string outfilename;
-            if (isXml)
-            {
-                outfilename = filename + ".xml";
-            }
-            else
-            {
-                outfilename = filename + ".html";
-            }
-            _writer = new Reporter(outfilename, isXml);
-            _writer.Header("FileName",  _fi.FullName,     1);
-            _writer.Header("Creation",  _fi.CreationTime.ToString(), 2);
-            _writer.Header("LastWrite", _fi.LastWriteTime.ToString(), 2);
+                // Only the last extension is dropped. The report is written next to the input,
+                // replacing the extension with .xml or .html.
+                int ext = filename.LastIndexOf('.');
+                if (ext >= 0)
+                {
+                    filename = filename.Substring(0, ext);
+                }
+                string outfilename;
+                if (isXml)
+                {
+                    outfilename = filename + ".xml";
+                }
+                else
+                {
+                    outfilename = filename + ".html";
+                }
+                _writer = new Reporter(outfilename, isXml);
+                _writer.Header("FileName",  _fi.FullName,     1);
+                _writer.Header("Creation",  _fi.CreationTime.ToString(), 2);
+                _writer.Header("LastWrite", _fi.LastWriteTime.ToString(), 2);
             
 
-            // Must run before the other tables. It fills _sumCompressed, _sumUncompressed and
-            // _count, which the percent columns of WritePartSummary also divide by.
-            GenerateSummaryTable(_package, stream.Length);
+                // Must run before the other tables. It fills _sumCompressed, _sumUncompressed and
+                // _count, which the percent columns of WritePartSummary also divide by.
+                GenerateSummaryTable(_package, stream.Length);
 
-            if (completePartTable)
-                GenerateCompletePartTable(_package);
+                if (completePartTable)
+                    GenerateCompletePartTable(_package);
             
-            GenerateFixedPageTable(stream.Length);
+                GenerateFixedPageTable(stream.Length);
 
-            // Runs after the page table, because DumpFixedPage feeds _fontUsage and _imageUsage
-            // while it scans attributes.
-            _fontUsage.DumpFontResource(_package, _writer, _zipInfo, decodeFont);
-            _imageUsage.DumpImageResource(_package, _writer, _zipInfo);
+                // Runs after the page table, because DumpFixedPage feeds _fontUsage and _imageUsage
+                // while it scans attributes.
+                _fontUsage.DumpFontResource(_package, _writer, _zipInfo, decodeFont);
+                _imageUsage.DumpImageResource(_package, _writer, _zipInfo);
 
-            _writer.Close();
-            Console.WriteLine();
-            Console.WriteLine("{0} generated.", outfilename);
-            return 0;
+                _writer.Close();
+                Console.WriteLine();
+                Console.WriteLine("{0} generated.", outfilename);
+                return 0;
+            }
+            finally
+            {
+                // Package.Close leaves the stream it was opened on open, so both are closed.
+                if (_package != null)
+                {
+                    _package.Close();
+                }
+                stream.Close();
+            }
         }
 
         public static void Usage()
