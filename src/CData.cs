@@ -32,9 +32,9 @@ class CFileBuffer {
         offset -= m_base;
         if (offset < 0 || offset >= m_size) {
             offset += m_base;
-            m_base = offset - 2048; // bufferSize/2;
-            if (m_base > m_fileSize - 4096)
-                m_base = m_fileSize - 4096;
+            m_base = offset - bufferSize / 2;
+            if (m_base > m_fileSize - bufferSize)
+                m_base = m_fileSize - bufferSize;
             if (m_base < 0)
                 m_base = 0;
             m_fileStream.Seek(m_base, SeekOrigin.Begin);
