@@ -87,7 +87,6 @@ class CZipInfo {
         Console.WriteLine("Central Directory at {2}, {0} entries {1} bytes", count, size, offset);
 
         for (ulong e = 0; e < count; e++) {
-            uint signature = buffer.read32(offset);
             int filenameSize = buffer.read16(offset + 0x1C);
             StringBuilder name = new StringBuilder();
             name.Append('/');
@@ -136,7 +135,7 @@ class CZipInfo {
         for (long offset = length - 22; offset > 0; offset--) {
             if (buffer.Read(offset) == 0x50) {
                 uint e = buffer.read32(offset);
-                if (e == 101010256) {
+                if (e == 0x06054B50) {
                     ulong count = buffer.read16(offset + 10);
                     ulong size = buffer.read32(offset + 12);
                     long start = buffer.read32(offset + 16);
@@ -145,10 +144,10 @@ class CZipInfo {
                     if (count == 0xFFFF || size == 0xFFFFFFFF || start == 0xFFFFFFFF) {
                         offset -= 20;
                         e = buffer.read32(offset);
-                        if (e == 117853008) {
+                        if (e == 0x07064B50) {
                             offset = (long)buffer.read64(offset + 8);
                             e = buffer.read32(offset);
-                            if (e == 101075792) {
+                            if (e == 0x06064B50) {
                                 count = buffer.read64(offset + 0x20);
                                 size = buffer.read64(offset + 0x28);
                                 start = (long)buffer.read64(offset + 0x30);
