@@ -51,7 +51,7 @@ namespace XpsPerformance
             {
                 _writer.AddData(csi.m_compressedSize);
                 _writer.AddData(csi.m_pieces);
-                _writer.AddData((csi.m_crc32).ToString("X8"));
+                _writer.AddData(csi.m_crc32.ToString("X8"));
                 sumCompressedSize += csi.m_compressedSize;
             }
             _writer.AddData(part.CompressionOption);
@@ -394,8 +394,7 @@ namespace XpsPerformance
                     // m_RawStreamInfos below reports each unmarked stream as its own row, so no
                     // stream bytes drop out of the table.
                     csi.m_flags |= AcquiredByPart;
-                    long compressedSize = csi.m_compressedSize;
-                    partInfo.compressedSize += compressedSize;
+                    partInfo.compressedSize += csi.m_compressedSize;
                     partInfo.piececount += csi.m_pieces;
                 }
                 else
@@ -450,12 +449,9 @@ namespace XpsPerformance
                 if (csi != null)
                 {
                     csi.m_flags |= AcquiredByPart;
-                    long compressedSize = csi.m_compressedSize;
-                    long org_Size = csi.m_uncompressedSize;
-                    int pieces = csi.m_pieces;
                     // The content type string goes into the count slot, so the average columns
                     // repeat the totals here.
-                    WritePartSummary(part.Uri.ToString(), part.ContentType, pieces, org_Size, compressedSize);
+                    WritePartSummary(part.Uri.ToString(), part.ContentType, csi.m_pieces, csi.m_uncompressedSize, csi.m_compressedSize);
                 }
                 else
                 {
