@@ -291,17 +291,17 @@ namespace XpsPerformance
             // A non-int count, such as a content type string or "", makes the divisor 1, so the
             // average columns repeat the totals. Division is integral: 1001 bytes over 2 parts
             // gives 500.
-            int size = (count is Int32 )? (int)count : 1;
+            int divisor = (count is Int32 )? (int)count : 1;
             _writer.BeginRow("Part");
             _writer.AddData(key);
             _writer.AddData(count);
             _writer.AddData(piececount);
             _writer.AddData(uncompressedSize);
             _writer.AddDataR(Percent( uncompressedSize, _sumUncompressed));
-            _writer.AddData(uncompressedSize / size);
+            _writer.AddData(uncompressedSize / divisor);
             _writer.AddData(compressedSize);
             _writer.AddDataR(Percent(compressedSize, _sumCompressed));
-            _writer.AddData(compressedSize / size);
+            _writer.AddData(compressedSize / divisor);
             _writer.AddDataR(Percent( uncompressedSize - compressedSize, uncompressedSize));
             _writer.EndRow();
         }
@@ -315,17 +315,17 @@ namespace XpsPerformance
         {
             // Same fallback as in WritePartSummary: the "ZIP Structure" row passes "" and so
             // divides by 1.
-            int size = (count is Int32 )? (int)count : 1;
+            int divisor = (count is Int32 )? (int)count : 1;
             _writer.BeginRow("ContentType");
             _writer.AddData(key);
             _writer.AddData(count);
             _writer.AddData(piececount);
             _writer.AddData(uncompressedSize);
             _writer.AddDataR(Percent( uncompressedSize, _sumUncompressed));
-            _writer.AddData(uncompressedSize / size);
+            _writer.AddData(uncompressedSize / divisor);
             _writer.AddData(compressedSize);
             _writer.AddDataR(Percent(compressedSize, _sumCompressed));
-            _writer.AddData(compressedSize / size);
+            _writer.AddData(compressedSize / divisor);
             _writer.AddDataR(Percent( uncompressedSize - compressedSize, uncompressedSize));
             _writer.EndRow();
         }
