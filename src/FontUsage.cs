@@ -74,17 +74,17 @@ class FontUsage {
                     _writer.AddData("");
                     _writer.AddData("");
                 }
-                string str = null;
+                string fontFile = null;
                 string fullName = null;
                 try {
                     // Create a file from the font stream, it is removed later unless decodeFont is set
                     stream.Seek(0, System.IO.SeekOrigin.Begin);
                     Guid g = Guid.NewGuid();
                     // A new GUID name keeps temporary font files from colliding with each other.
-                    str = Environment.CurrentDirectory + "\\" + g + ".ttf";
-                    Stream tempstream = new System.IO.FileStream(str, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                    fontFile = Environment.CurrentDirectory + "\\" + g + ".ttf";
+                    Stream tempstream = new System.IO.FileStream(fontFile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                     Utility.CopyStream(stream, tempstream, url);
-                    GlyphTypeface glyph = new GlyphTypeface(new Uri(str, UriKind.Absolute));
+                    GlyphTypeface glyph = new GlyphTypeface(new Uri(fontFile, UriKind.Absolute));
                     CultureInfo ci = System.Globalization.CultureInfo.CurrentCulture;
                     fullName = glyph.FamilyNames[ci] + " " + glyph.FaceNames[ci];
                     _writer.AddData(glyph.GlyphCount);
@@ -94,14 +94,14 @@ class FontUsage {
                     Console.WriteLine("{0}: {1}", part.Uri, e.Message);
                 }
                 finally {
-                    if (str != null) {
+                    if (fontFile != null) {
                         // With decodeFont the decoded file is kept and its path printed; otherwise
                         // it is deleted whether or not loading succeeded.
                         if (decodeFont) {
-                            Console.Write("\r\n    " + fullName + " written to " + str);
+                            Console.Write("\r\n    " + fullName + " written to " + fontFile);
                         }
                         else {
-                            File.Delete(str);
+                            File.Delete(fontFile);
                         }
                     }
                 }
