@@ -429,8 +429,8 @@ class ImageUsage {
 
         System.IO.Packaging.PackagePartCollection parts = package.GetParts();
         int imagecnt = 0;
-        long imagsize = 0;
-        long imagsizeZ = 0;
+        long imagesize = 0;
+        long imagesizeZ = 0;
         int onecolor = 0;
         int usagecnt = 0;
         _writer.BeginTable("Image Resources", 12, "ImageTable");
@@ -457,7 +457,7 @@ class ImageUsage {
                 System.IO.Stream stream = part.GetStream();
                 Console.Write('.');
                 imagecnt++;
-                imagsize += stream.Length;
+                imagesize += stream.Length;
                 _writer.BeginRow("Image");
                 _writer.AddData(part.Uri);
                 _writer.AddData(part.CompressionOption);
@@ -467,7 +467,7 @@ class ImageUsage {
                 if (rsi != null) {
                     _writer.AddData(rsi.m_compressedSize);
                     _writer.AddData(rsi.m_crc32.ToString("X8"));
-                    imagsizeZ += rsi.m_compressedSize;
+                    imagesizeZ += rsi.m_compressedSize;
                 }
                 else {
                     _writer.AddData("");
@@ -516,8 +516,8 @@ class ImageUsage {
         _writer.AddData("Summary");
         _writer.AddData("");
         _writer.AddData("");
-        _writer.AddData(imagsize);
-        _writer.AddData(imagsizeZ);
+        _writer.AddData(imagesize);
+        _writer.AddData(imagesizeZ);
         _writer.AddData("");
         _writer.AddData("");
         _writer.AddData("");
