@@ -442,9 +442,6 @@ namespace XpsPerformance
 
             foreach (PackagePart part in parts)
             {
-                Stream partStream = part.GetStream();
-                long uncompressedSize = partStream.Length;
-                partStream.Close();
                 CRawStreamInfo csi = _zipInfo.Query(part.Uri.ToString());
                 if (csi != null)
                 {
